@@ -73,7 +73,7 @@ public static class Program
             case "show": foreach (string s in Host.Show()) Output.Line(s); break;
             case "click": Host.Click(arg); break;
             case "type":
-                int eq = arg.IndexOf(" = ", StringComparison.Ordinal);
+                int eq = arg.LastIndexOf(" = ", StringComparison.Ordinal);
                 if (eq < 0) Host.Type(arg.TrimEnd('=', ' '), "");
                 else Host.Type(arg.Substring(0, eq), arg.Substring(eq + 3));
                 break;

@@ -285,8 +285,9 @@ namespace NovaHazmatSuits
                 // tier - read its length and set equipped accordingly.
                 string d = MarkerDir;
                 // Entries from the progress file win; a marker only fills a key that is absent.
-                // The key is the file name without its extension. Example: a 3-byte file gives
-                // tier 3, and longer files give MaxTier.
+                // The key is the lower-cased name of the roster kerbal whose marker file it is, or
+                // the file name when no roster kerbal has it. Example: a 3-byte file gives tier 3,
+                // and longer files give MaxTier.
                 if (!string.IsNullOrEmpty(d) && Directory.Exists(d))
                 {
                     foreach (string file in Directory.GetFiles(d, "*.donttouchmyfiles"))
@@ -296,7 +297,9 @@ namespace NovaHazmatSuits
                                 .Equals("progress.donttouchmyfiles", StringComparison.OrdinalIgnoreCase))
                             continue;
 
-                        string key = Path.GetFileNameWithoutExtension(file).ToLowerInvariant();
+                        ProtoCrewMember owner = HighLogic.CurrentGame?.CrewRoster?.Crew.FirstOrDefault(c => c != null &&
+                            string.Equals(MarkerPath(c.name), file, StringComparison.OrdinalIgnoreCase));
+                        string key = (owner != null ? owner.name : Path.GetFileNameWithoutExtension(file)).ToLowerInvariant();
                         try
                         {
                             var fi = new FileInfo(file);

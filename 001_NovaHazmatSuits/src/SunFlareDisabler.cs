@@ -31,6 +31,12 @@ namespace NovaHazmatSuits
 
         private static void DisableFlares()
         {
+            if (LogDiagnosticsOnce && !loggedOnce)
+            {
+                loggedOnce = true;
+                LogDiagnostics(FindObjectsOfType<Light>(), FindObjectsOfType<LensFlare>(), FindObjectsOfType<Renderer>());
+            }
+
             // FindObjectsOfType returns only active objects, so objects activated later are
             // handled on a later pass.
             Light[] lights = FindObjectsOfType<Light>();

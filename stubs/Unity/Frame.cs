@@ -69,10 +69,10 @@ namespace KspStandIn
 
         public static void PressKey(KeyCode key) { Input.pressed = key; }
 
-        /// <summary>Destroys every object that DontDestroyOnLoad did not keep.</summary>
+        /// <summary>Destroys every object that DontDestroyOnLoad did not keep, the newest first.</summary>
         public static void UnloadScene()
         {
-            foreach (GameObject go in GameObject.All.ToArray())
+            foreach (GameObject go in GameObject.All.ToArray().Reverse())
                 if (go.transform.parent == null && !go.keptOnLoad) Object.Destroy(go);
         }
 
