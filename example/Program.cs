@@ -73,9 +73,10 @@ public static class Program
             case "show": foreach (string s in Host.Show()) Output.Line(s); break;
             case "click": Host.Click(arg); break;
             case "type":
-                int eq = arg.LastIndexOf(" = ", StringComparison.Ordinal);
-                if (eq < 0) Host.Type(arg.TrimEnd('=', ' '), "");
-                else Host.Type(arg.Substring(0, eq), arg.Substring(eq + 3));
+                // Splits at the last " = "; a line that ends in " =" types an empty text.
+                int eq = arg.EndsWith(" =", StringComparison.Ordinal) ? arg.Length - 2 : arg.LastIndexOf(" = ", StringComparison.Ordinal);
+                if (eq < 0) eq = arg.Length;
+                Host.Type(arg.Substring(0, eq), arg.Substring(Math.Min(arg.Length, eq + 3)));
                 break;
             case "key": Host.Key(arg); break;
             case "toolbar": Host.Toolbar(); break;
