@@ -29,7 +29,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Resize(width, height); }
 
         public void SetPixel(int x, int y, Color color) { pixels[Index(x, y)] = color; }
-        public Color GetPixel(int x, int y) { return pixels[Index(x, y)]; }
         public void Apply() { }
 
         internal void Resize(int w, int h)

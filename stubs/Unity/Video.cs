@@ -60,8 +60,7 @@ namespace UnityEngine.Video
                 time += Time.deltaTime;
                 if (time >= ClipSeconds)
                 {
-                    if (isLooping) time = 0;
-                    else { playing = false; time = ClipSeconds; }
+                    playing = false;
                     Output.Line("[video] finished");
                     loopPointReached?.Invoke(this);
                 }
