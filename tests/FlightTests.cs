@@ -5,15 +5,6 @@ using Xunit;
 
 public class FlightTests
 {
-    private static Action<string> Files(params string[] nameThenText)
-    {
-        return root =>
-        {
-            for (int i = 0; i < nameThenText.Length; i += 2)
-                File.WriteAllText(Path.Combine(root, "saves", "demo", nameThenText[i]), nameThenText[i + 1]);
-        };
-    }
-
     private static SuitProgress.KerbalRadData Rad(string kerbal) { return SuitProgress.KerbalRadiationState[kerbal]; }
 
     [Fact]
@@ -37,7 +28,7 @@ public class FlightTests
         using (var play = new Play())
             Assert.Contains("[screen] BUY ATLEAST ONE SUIT FROM THE BOTTOM RIGHT CORNER WITH THE YELLOW ICON!!!!.",
                 play.Run("scene FLIGHT", "menu Select Suit"));
-        using (var play = new Play("demo", Files("progress.donttouchmyfiles", "UNLOCKED:Mk1 Hazmat suit\n")))
+        using (var play = new Play("demo", Play.Files("progress.donttouchmyfiles", "UNLOCKED:Mk1 Hazmat suit\n")))
         {
             var lines = play.Run("scene FLIGHT", "eva Jebediah Kerman", "eva Bill Kerman", "switch Nova Ship", "menu Select Suit", "show");
             Assert.Contains("[screen] There are no Kerbals aboard. if you see this then you got skill issue", lines);
@@ -48,7 +39,7 @@ public class FlightTests
     [Fact]
     public void RadiationHudTogglesAndRadawayBuysTimeByTier()
     {
-        using var play = new Play("demo", Files(
+        using var play = new Play("demo", Play.Files(
             "progress.donttouchmyfiles", "UNLOCKED:Mk1 Hazmat suit,Mk2 Hazmat suit\nbill kerman:Mk2 Hazmat suit\n",
             "thekerbalradon.radiation", "bill kerman|-1|1\n"));
         var lines = play.Run("scene FLIGHT", "click Hide", "show");

@@ -31,6 +31,16 @@ public sealed class Play : IDisposable
         return Lines.GetRange(from, Lines.Count - from);
     }
 
+    /// <summary>Writes files into the demo save folder before the game starts: name, text, name, text, ...</summary>
+    public static Action<string> Files(params string[] nameThenText)
+    {
+        return root =>
+        {
+            for (int i = 0; i < nameThenText.Length; i += 2)
+                File.WriteAllText(Path.Combine(root, "saves", "demo", nameThenText[i]), nameThenText[i + 1]);
+        };
+    }
+
     public string SaveFile(string name) { return Path.Combine(Root, "saves", Save, name); }
 
     public void Dispose()

@@ -6,15 +6,6 @@ using Xunit;
 
 public class SaveTests
 {
-    private static Action<string> Files(params string[] nameThenText)
-    {
-        return root =>
-        {
-            for (int i = 0; i < nameThenText.Length; i += 2)
-                File.WriteAllText(Path.Combine(root, "saves", "demo", nameThenText[i]), nameThenText[i + 1]);
-        };
-    }
-
     private static string B64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s)); }
 
     [Fact]
@@ -70,7 +61,7 @@ public class SaveTests
     {
         using var play = new Play("demo", root =>
         {
-            Files("progress.donttouchmyfiles", "no colon here\nUNLOCKED:Mk1 Hazmat suit, Bogus suit ,Mk2 Hazmat suit\n Jebediah Kerman : mk2 hazmat suit \nbob kerman:Mk3 Hazmat suit\n")(root);
+            Play.Files("progress.donttouchmyfiles", "no colon here\nUNLOCKED:Mk1 Hazmat suit, Bogus suit ,Mk2 Hazmat suit\n Jebediah Kerman : mk2 hazmat suit \nbob kerman:Mk3 Hazmat suit\n")(root);
             File.WriteAllBytes(Path.Combine(root, "saves", "demo", "billkerman.donttouchmyfiles"), new byte[2]);
             File.WriteAllBytes(Path.Combine(root, "saves", "demo", "jebediahkerman.donttouchmyfiles"), new byte[1]);
         });
@@ -89,7 +80,7 @@ public class SaveTests
     [Fact]
     public void RadiationFileIsRead()
     {
-        using var play = new Play("demo", Files("thekerbalradon.radiation",
+        using var play = new Play("demo", Play.Files("thekerbalradon.radiation",
             "# note|1|1\njebediah kerman|12.5|3\nbill kerman|abc|x\nvalentina kerman|7|9|2|extra\nshort\nbob kerman|9\n"));
         var state = SuitProgress.KerbalRadiationState;
         Assert.Equal((12.5, 3), (state["jebediah kerman"].timeLeft, state["jebediah kerman"].radaways));
@@ -103,7 +94,7 @@ public class SaveTests
     public void StoredOriginalSuitsGoBackOnTheRosterThenLeaveTheFile()
     {
         string rest = "|" + B64("a") + "|" + B64("b") + "|" + B64("c");
-        using var play = new Play("demo", Files("progress.donttouchmyfiles",
+        using var play = new Play("demo", Play.Files("progress.donttouchmyfiles",
             "ORIGINALSUIT:jebediah kerman:1|0|" + B64("combo:1") + rest + "\n" +
             "ORIGINALSUIT:bill kerman:2|0" + rest + "\n" +
             "ORIGINALSUIT:bob kerman:7|0|" + B64("x") + rest + "\n" +

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 public class ShopTests
@@ -20,7 +19,7 @@ public class ShopTests
     [Fact]
     public void AllBoughtShopSendsThePlayerAwayAndClosesWithItsButton()
     {
-        using var play = new Play("demo", root => File.WriteAllText(Path.Combine(root, "saves", "demo", "progress.donttouchmyfiles"),
+        using var play = new Play("demo", Play.Files("progress.donttouchmyfiles",
             "UNLOCKED:Mk1 Hazmat suit,Mk2 Hazmat suit,Mk3 Hazmat suit,Mk4 Hazmat suit\n"));
         Assert.Contains("button: LEAVE MY SHOP NOW!", play.Run("toolbar", "show"));
         var lines = play.Run("click LEAVE", "show", "status");
