@@ -487,7 +487,7 @@ namespace KspStandIn
                 {
                     Material[] ms = r.sharedMaterials ?? new Material[0];
                     lines.Add(r.gameObject.name + ": " + r.GetType().Name + (r.enabled ? " on" : " off") + string.Concat(
-                        ms.Select((m, i) => ", slot " + i + ": " + (r.TextureInEffect(i) != null ? r.TextureInEffect(i).name : "none"))));
+                        ms.Select((m, i) => ", slot " + i + ": " + (r.TextureInEffect(i)?.name ?? "none"))));
                 }
                 foreach (Light l in root.GetComponentsInChildren<Light>(true))
                     lines.Add(l.gameObject.name + ": Light intensity " + l.intensity.ToString("0.###", Inv) + ", flare " + (l.flare != null ? l.flare.name : "none"));

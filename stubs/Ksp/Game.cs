@@ -24,7 +24,7 @@ public static class KSPUtil
 
 public class Game
 {
-    public enum Modes { SANDBOX, CAREER, SCIENCE_SANDBOX }
+    public enum Modes { SANDBOX, CAREER }
 
     public Modes Mode;
     public KerbalRoster CrewRoster = new KerbalRoster();
@@ -98,7 +98,7 @@ public static class GameEvents
     public static readonly EventVoid onGUIApplicationLauncherReady = new EventVoid();
 }
 
-public enum ScreenMessageStyle { UPPER_LEFT, UPPER_CENTER }
+public enum ScreenMessageStyle { UPPER_LEFT }
 
 public static class ScreenMessages
 {
@@ -195,7 +195,7 @@ namespace KSP.UI.Screens
     public class ApplicationLauncher
     {
         [Flags]
-        public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2 }
+        public enum AppScenes { SPACECENTER = 1, FLIGHT = 2 }
 
         public static ApplicationLauncher Instance { get; internal set; }
         public static bool Ready { get; internal set; }

@@ -9,7 +9,7 @@ using System.Reflection;
 using KspStandIn;
 using UnityEngine;
 
-public enum ResourceFlowMode { NO_FLOW, ALL_VESSEL }
+public enum ResourceFlowMode { ALL_VESSEL }
 
 public class PartResourceDefinition
 {
@@ -82,7 +82,7 @@ public class BaseEventList : IEnumerable<BaseEvent>
 
 public class PartModule : MonoBehaviour
 {
-    public enum StartState { None, Flying }
+    public enum StartState { Flying }
 
     public Part part;
     public BaseEventList Events = new BaseEventList();
