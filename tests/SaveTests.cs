@@ -108,6 +108,23 @@ public class SaveTests
     }
 
     [Fact]
+    public void FilesThatCannotBeReadAreReadAgainLaterAndNotOverwritten()
+    {
+        FileStream locked = null;
+        using var play = new Play("demo", root =>
+        {
+            Play.Files("progress.donttouchmyfiles", "UNLOCKED:Mk1 Hazmat suit\njebediah kerman:Mk1 Hazmat suit\n", "jebediahkerman.donttouchmyfiles", "x")(root);
+            locked = new FileStream(Path.Combine(root, "saves", "demo", "progress.donttouchmyfiles"), FileMode.Open, FileAccess.Read, FileShare.None);
+        });
+        Assert.Contains(play.Lines, l => l.StartsWith("[error]") && l.Contains("Failed to load progress/radiation"));
+        locked.Dispose();
+        play.Run("save");
+        Assert.Equal("UNLOCKED:Mk1 Hazmat suit\njebediah kerman:Mk1 Hazmat suit\n", File.ReadAllText(play.SaveFile("progress.donttouchmyfiles")));
+        Assert.Equal(1, new FileInfo(play.SaveFile("jebediahkerman.donttouchmyfiles")).Length);
+        Assert.Equal(1, SuitProgress.GetEquipped("Jebediah Kerman"));
+    }
+
+    [Fact]
     public void SandboxUnlocksEveryTier()
     {
         using var play = new Play("sandbox");

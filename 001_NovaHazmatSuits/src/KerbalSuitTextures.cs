@@ -378,9 +378,9 @@ namespace NovaHazmatSuits
                     if (System.IO.File.Exists(path))
                     {
                         // The 2x2 size is a placeholder, because LoadImage resizes the texture to
-                        // the image.
+                        // the image. A file that is not an image gives no texture.
                         texture = new Texture2D(2, 2, TextureFormat.ARGB32, true);
-                        ImageConversion.LoadImage(texture, System.IO.File.ReadAllBytes(path));
+                        if (!ImageConversion.LoadImage(texture, System.IO.File.ReadAllBytes(path))) texture = null;
                     }
                 }
             }

@@ -231,7 +231,7 @@ namespace NovaHazmatSuits
             originalSuits.Clear();
             KerbalRadiationState.Clear();
             // Set before reading, so EnsureLoaded calls made during loading do not start another
-            // load. A failed read is not retried until ForceReload.
+            // load. A failed read clears it again, so the next EnsureLoaded retries.
             loadedSave = HighLogic.SaveFolder;
             if (string.IsNullOrEmpty(loadedSave)) return;
 
@@ -344,6 +344,7 @@ namespace NovaHazmatSuits
             catch (Exception e)
             {
                 Debug.LogError(Tag + "Failed to load progress/radiation: " + e);
+                loadedSave = null;
             }
 
             // Outside career, every tier is unlocked. The file is rewritten only when a tier was
@@ -364,7 +365,8 @@ namespace NovaHazmatSuits
 
         public static void Save()
         {
-            if (string.IsNullOrEmpty(HighLogic.SaveFolder)) return;
+            // Nothing is written while the files failed to load, so they are not overwritten.
+            if (string.IsNullOrEmpty(HighLogic.SaveFolder) || loadedSave == null) return;
 
             try
             {
@@ -610,7 +612,8 @@ namespace NovaHazmatSuits
             {
                 EnsureLoaded();
 
-                if (HighLogic.CurrentGame == null || HighLogic.CurrentGame.CrewRoster == null) return;
+                // Markers are not rewritten from empty state while the files failed to load.
+                if (loadedSave == null || HighLogic.CurrentGame == null || HighLogic.CurrentGame.CrewRoster == null) return;
 
                 // Rewrites one marker per roster kerbal from GetEquipped, so a tier that is no
                 // longer unlocked writes 0.
