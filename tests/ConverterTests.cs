@@ -97,6 +97,9 @@ public class ConverterTests
         Assert.Contains("label: No free inventory slot (or part does not fit)", play.Run("click Tool Box   (2", "show"));
         Assert.Equal(30, Amount("Atoms"), 3);
         Assert.Equal(2000 - 70 * 5, Amount("ElectricCharge"), 3);
+
+        Cargo.storedParts[2].snapshot.resources[0].amount = 1;
+        Assert.Contains("label: Deconstructed Monopropellant Canister (14.0 kg)", play.Run("click Monopropellant Canister   (Cargo", "show"));
     }
 
     [Fact]

@@ -227,8 +227,11 @@ namespace NovaInterstellar.Converter
             if (atoms == null || !inv.storedParts.TryGetValue(slot, out sp)) return false;
             AvailablePart ap = PartLoader.getPartInfoByName(sp.partName);
             if (ap == null) { Message = "Unknown part " + sp.partName; return false; }
-            // A whole stack is converted at once, so its mass scales with the stored quantity.
-            double kg = PartKg(ap) * Qty(sp);
+            // A whole stack is converted at once, so its mass scales with the stored quantity. The
+            // resources count as stored, not at the prefab's load.
+            double kg = ap.partPrefab.mass;
+            foreach (ProtoPartResourceSnapshot r in sp.snapshot.resources) kg += r.amount * r.definition.density;
+            kg *= 1000.0 * Qty(sp);
             // Checked before taking power; a stack that does not fit entirely is refused, with no
             // partial conversion.
             if (atoms.amount + kg * efficiency > atoms.maxAmount + 1e-6) { Message = "Atom storage full"; return false; }

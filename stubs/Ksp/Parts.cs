@@ -295,6 +295,29 @@ public class StoredPart
     public string partName;
     public int slotIndex;
     public int quantity = 1;
+    public ProtoPartSnapshot snapshot;
+}
+
+/// <summary>A stored part's resources: the prefab's, at the amounts saved for them where a save has them.</summary>
+public class ProtoPartSnapshot
+{
+    public readonly List<ProtoPartResourceSnapshot> resources = new List<ProtoPartResourceSnapshot>();
+
+    internal ProtoPartSnapshot(Part prefab, ConfigNode saved = null)
+    {
+        foreach (PartResource r in prefab.Resources)
+        {
+            string amount = saved?.GetNodes("RESOURCE").FirstOrDefault(n => n.GetValue("name") == r.resourceName)?.GetValue("amount");
+            resources.Add(new ProtoPartResourceSnapshot { resourceName = r.resourceName, definition = r.info, amount = amount != null ? double.Parse(amount, CultureInfo.InvariantCulture) : r.amount });
+        }
+    }
+}
+
+public class ProtoPartResourceSnapshot
+{
+    public string resourceName;
+    public PartResourceDefinition definition;
+    public double amount;
 }
 
 public class ModuleCargoPart : PartModule
@@ -312,7 +335,7 @@ public class ModuleInventoryPart : PartModule
     {
         if (slotIndex < 0 || slotIndex >= InventorySlots || storedParts.ContainsKey(slotIndex)) return false;
         if (partPrefab.FindModuleImplementing<ModuleCargoPart>() == null) return false;
-        storedParts[slotIndex] = new StoredPart { partName = partPrefab.partName, slotIndex = slotIndex };
+        storedParts[slotIndex] = new StoredPart { partName = partPrefab.partName, slotIndex = slotIndex, snapshot = new ProtoPartSnapshot(partPrefab) };
         return true;
     }
 
@@ -323,7 +346,8 @@ public class ModuleInventoryPart : PartModule
         foreach (ConfigNode s in node.GetNodes("STOREDPART"))
         {
             int slot = int.Parse(s.GetValue("slotIndex"), CultureInfo.InvariantCulture);
-            storedParts[slot] = new StoredPart { partName = s.GetValue("partName"), slotIndex = slot, quantity = int.Parse(s.GetValue("quantity") ?? "1", CultureInfo.InvariantCulture) };
+            AvailablePart ap = PartLoader.getPartInfoByName(s.GetValue("partName"));
+            storedParts[slot] = new StoredPart { partName = s.GetValue("partName"), slotIndex = slot, quantity = int.Parse(s.GetValue("quantity") ?? "1", CultureInfo.InvariantCulture), snapshot = ap != null ? new ProtoPartSnapshot(ap.partPrefab, s) : null };
         }
     }
 
@@ -335,6 +359,13 @@ public class ModuleInventoryPart : PartModule
             s.AddValue("slotIndex", sp.slotIndex);
             s.AddValue("partName", sp.partName);
             s.AddValue("quantity", sp.quantity);
+            if (sp.snapshot == null) continue;
+            foreach (ProtoPartResourceSnapshot r in sp.snapshot.resources)
+            {
+                ConfigNode rn = s.AddNode("RESOURCE");
+                rn.AddValue("name", r.resourceName);
+                rn.AddValue("amount", r.amount);
+            }
         }
     }
 }
