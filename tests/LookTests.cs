@@ -129,7 +129,7 @@ public class LookTests
     public void LichLightPulsesBetweenMinAndMaxWithThePulseStrength()
     {
         using var play = new Play();
-        play.Run("scene FLIGHT");
+        play.Run("scene FLIGHT", "scene SPACECENTER", "scene FLIGHT");
         var seen = new List<float>();
         for (int i = 0; i < 25; i++)
         {

@@ -22,6 +22,8 @@ namespace NOVA_Interstellar
 
         private void Start()
         {
+            // Kept across scene loads, so the pulse also runs in flight after the system spawns.
+            DontDestroyOnLoad(gameObject);
             TryBindLichBody();
         }
 
@@ -121,7 +123,9 @@ namespace NOVA_Interstellar
             }
 
             Transform lichTransform = _lichBody.scaledBody.transform;
-            UnityEngine.Vector3 toPlayer = playerPosition - lichTransform.position;
+            // Measured from the body's world position, the space the player position is in; the
+            // scaled body only gives the beam axis.
+            UnityEngine.Vector3 toPlayer = playerPosition - _lichBody.transform.position;
             // Angle has no meaningful value for a near-zero vector, so this case reports
             // not-in-beam.
             if (toPlayer.sqrMagnitude < 0.0001f)

@@ -76,14 +76,17 @@ namespace KspStandIn
             catch (FileNotFoundException) { return Assembly.LoadFrom(path); }
         }
 
-        /// <summary>Creates the [KSPAddon] classes for this startup; once-only ones a single time.</summary>
+        /// <summary>
+        /// Creates the [KSPAddon] classes for this startup; once-only ones a single time, and the PSystemSpawn ones
+        /// too, because the planetary system spawns once a game.
+        /// </summary>
         private static void StartAddons(KSPAddon.Startup startup)
         {
             foreach (Type t in plugins.SelectMany(a => a.GetTypes()))
             {
                 var a = t.GetCustomAttribute<KSPAddon>();
                 if (a == null || a.startup != startup || !typeof(MonoBehaviour).IsAssignableFrom(t)) continue;
-                if (a.once && !startedOnce.Add(t)) continue;
+                if ((a.once || startup == KSPAddon.Startup.PSystemSpawn) && !startedOnce.Add(t)) continue;
                 new GameObject(t.Name).AddComponent(t);
             }
             Engine.StartPending();
@@ -276,7 +279,8 @@ namespace KspStandIn
             }
             body.scaledBody = new GameObject(name + " scaled");
             body.scaledBody.transform.parent = go.transform;
-            body.scaledBody.transform.localPosition = Vector3.zero;
+            // The scaled body stands in scaled space, where distances are 1/6000 of the world's.
+            body.scaledBody.transform.position = go.transform.position / 6000f;
             body.scaledBody.transform.up = ParseVec(node.GetValue("up") ?? "0,1,0");
             var light = new GameObject(name + " light");
             light.transform.parent = body.scaledBody.transform;
