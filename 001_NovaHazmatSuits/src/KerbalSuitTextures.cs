@@ -17,10 +17,10 @@ namespace NovaHazmatSuits
         private float nextScan;
         private int scanCount;
         /// <summary>
-        /// Indexed directly by tier after clamping to 1..4, so slot 0 is never filled. A null entry
+        /// Indexed directly by tier after clamping to 1..MaxTier, so slot 0 is never filled. A null entry
         /// is looked up again on the next request.
         /// </summary>
-        private static readonly Texture2D[] cache = new Texture2D[5];
+        private static readonly Texture2D[] cache = new Texture2D[SuitInfo.MaxTier + 1];
         /// <summary>
         /// Keyed by the kerbal root's instance ID. Holds each overridden slot's original property
         /// block so the stock look can be put back. Only roots with at least one replaced slot are
@@ -359,8 +359,8 @@ namespace NovaHazmatSuits
 
         private static Texture2D GetTexture(int tier)
         {
-            // Tiers above 4 use the tier-4 texture.
-            tier = Mathf.Clamp(tier, 1, 4);
+            // Tiers above MaxTier use the top tier's texture.
+            tier = Mathf.Clamp(tier, 1, SuitInfo.MaxTier);
             if (cache[tier] != null) return cache[tier];
             Texture2D texture = null;
             try

@@ -149,15 +149,15 @@ namespace NovaHazmatSuits
                 label = "You've gotten them all...\nWhat you want now?";
                 close = true;
             }
-            else if (highest >= 4)
+            else if (highest >= SuitInfo.MaxTier)
             {
                 label = "LEAVE MY SHOP NOW!";
                 close = true;
             }
             else
             {
-                // This is only reached when highest is below 4, so next is at most 4 and Costs
-                // needs indices up to 4. For example, highest 2 charges Costs[3].
+                // This is only reached when highest is below MaxTier, so next is at most MaxTier
+                // and Costs needs indices up to MaxTier. For example, highest 2 charges Costs[3].
                 int next = highest + 1;
                 label = "UPGRADE\n" + SuitInfo.Costs[next].ToString("N0", CultureInfo.InvariantCulture) + " funds\n" + SuitInfo.Name(highest) + " -> " + SuitInfo.Name(next);
             }
@@ -365,8 +365,8 @@ namespace NovaHazmatSuits
                 // OK then which suit?
                 GUILayout.Label("Suit up " + selectedKerbal + ":");
                 int eq = SuitProgress.GetEquipped(selectedKerbal);
-                // Suit levels run from 0 to 4. Only unlocked levels get a button.
-                for (int i = 0; i <= 4; i++)
+                // Suit levels run from 0 to MaxTier. Only unlocked levels get a button.
+                for (int i = 0; i <= SuitInfo.MaxTier; i++)
                 {
                     if (SuitProgress.IsUnlocked(i))
                     {

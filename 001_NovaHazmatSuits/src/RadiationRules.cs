@@ -22,7 +22,7 @@ namespace NovaHazmatSuits
         public static double GetMaxTime(int category, int tier)
         {
             category = Mathf.Clamp(category, 1, 5);
-            tier = Mathf.Clamp(tier, 0, 4);
+            tier = Mathf.Clamp(tier, 0, SuitInfo.MaxTier);
             return Durations[category, tier];
         }
 
@@ -31,7 +31,7 @@ namespace NovaHazmatSuits
         /// </summary>
         public static double GetRadawayBonus(int tier)
         {
-            tier = Mathf.Clamp(tier, 0, 4);
+            tier = Mathf.Clamp(tier, 0, SuitInfo.MaxTier);
             switch (tier)
             {
                 case 1: return 540.0;
