@@ -444,9 +444,8 @@ namespace NovaHazmatSuits
                     // Restores the colour so the labels drawn after this are not tinted red.
                     GUI.color = Color.white;
 
-                    int equippedSuitLevel = SuitProgress.GetEquipped(kerbal.name);
-                    double radawayBonus = RadiationRules.GetRadawayBonus(equippedSuitLevel);
-                    string bonusLabel = equippedSuitLevel switch
+                    double radawayBonus = RadiationRules.GetRadawayBonus(eq);
+                    string bonusLabel = eq switch
                     {
                         3 => "+14m",
                         2 => "+11m",
@@ -588,7 +587,7 @@ namespace NovaHazmatSuits
                         }
 
                         // Falls back to the part's own transform when partTransform is not set.
-                        Vector3d partPos = part.partTransform != null ? (Vector3d)part.partTransform.position : (Vector3d)part.transform.position;
+                        Vector3d partPos = part.partTransform != null ? part.partTransform.position : part.transform.position;
                         if (Vector3d.Distance(kerbalPos, partPos) > radModule.radiationRadius)
                         {
                             continue;
@@ -721,7 +720,7 @@ namespace NovaHazmatSuits
                 if (evaVessel != null && evaVessel.rootPart != null)
                 {
                     Part rootPart = evaVessel.rootPart;
-                    Vector3d pos = rootPart.partTransform != null ? (Vector3d)rootPart.partTransform.position : (Vector3d)rootPart.transform.position;
+                    Vector3d pos = rootPart.partTransform != null ? rootPart.partTransform.position : rootPart.transform.position;
 
                     FXMonger.Explode(rootPart, pos, KerbalExplosionPower);
 

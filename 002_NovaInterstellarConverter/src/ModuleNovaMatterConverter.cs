@@ -89,14 +89,14 @@ namespace NovaInterstellar.Converter
         }
 
         /// <summary>Stored part stack size, read by reflection; 1 when missing or unreadable.</summary>
-        private static int Qty(object snapshot)
+        private static int Qty(object storedPart)
         {
             try
             {
-                var f = snapshot.GetType().GetField("quantity");
+                var f = storedPart.GetType().GetField("quantity");
                 // A missing or non-int field, or any exception, falls through to a stack size of
                 // 1.
-                if (f != null) return Math.Max(1, (int)f.GetValue(snapshot));
+                if (f != null) return Math.Max(1, (int)f.GetValue(storedPart));
             }
             catch
             {
@@ -161,7 +161,7 @@ namespace NovaInterstellar.Converter
                 // Caps units by remaining work and by pool room after efficiency; e.g. room 10 kg,
                 // 5 kg/unit, efficiency 0.5 gives 4 units. The 0.0001 floor avoids dividing by
                 // zero.
-                double units = Math.Min((work - moved) / kg, room / (kg * Math.Max(0.0001, (double)efficiency)));
+                double units = Math.Min((work - moved) / kg, room / (kg * Math.Max(0.0001, efficiency)));
                 if (units <= 0) continue;
                 double got = part.RequestResource(def.id, units, ResourceFlowMode.ALL_VESSEL);
                 if (got <= 0) continue;
