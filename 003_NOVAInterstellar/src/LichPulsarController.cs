@@ -4,7 +4,7 @@ using UnityEngine;
 namespace NOVA_Interstellar
 {
     [KSPAddon(KSPAddon.Startup.PSystemSpawn, false)]
-    public class LichPulsarController : UnityEngine.MonoBehaviour
+    public class LichPulsarController : MonoBehaviour
     {
         public string targetBodyName = "Lich";
         public float pulseFrequencyHz = 2.0f;
@@ -16,7 +16,7 @@ namespace NOVA_Interstellar
         public static bool IsInPulsarBeam { get; private set; }
 
         private CelestialBody _lichBody;
-        private UnityEngine.Light _pulsarLight;
+        private Light _pulsarLight;
         private float _phase = 0.0f;
         private bool _loggedMissingBody = false;
 
@@ -39,29 +39,29 @@ namespace NOVA_Interstellar
                 }
             }
 
-            float dt = UnityEngine.Time.deltaTime;
+            float dt = Time.deltaTime;
             // A paused frame leaves strength, beam flag and light as they were.
             if (dt <= 0.0f)
             {
                 return;
             }
 
-            _phase += dt * pulseFrequencyHz * UnityEngine.Mathf.PI * 2.0f;
+            _phase += dt * pulseFrequencyHz * Mathf.PI * 2.0f;
             // Because strength repeats every 2π, the modulo leaves the pulse unchanged while
             // keeping the float phase small enough to stay precise.
-            if (_phase > 1000.0f * UnityEngine.Mathf.PI)
+            if (_phase > 1000.0f * Mathf.PI)
             {
-                _phase %= (UnityEngine.Mathf.PI * 2.0f);
+                _phase %= (Mathf.PI * 2.0f);
             }
 
             // Halving the phase and taking Abs gives one peak per 2π of phase, so the star pulses
             // pulseFrequencyHz times a second; Pow 6 narrows each peak (0.84^6 ≈ 0.35, the beam
             // threshold).
-            float normalized = UnityEngine.Mathf.Abs(UnityEngine.Mathf.Cos(_phase * 0.5f));
-            float pulseStrength = UnityEngine.Mathf.Pow(normalized, 6.0f);
+            float normalized = Mathf.Abs(Mathf.Cos(_phase * 0.5f));
+            float pulseStrength = Mathf.Pow(normalized, 6.0f);
             CurrentPulseStrength = pulseStrength;
 
-            float beamIntensity = UnityEngine.Mathf.Lerp(minBeamIntensity, maxBeamIntensity, pulseStrength);
+            float beamIntensity = Mathf.Lerp(minBeamIntensity, maxBeamIntensity, pulseStrength);
 
             UpdateBeamConeCheck(pulseStrength);
             UpdateOptionalLight(beamIntensity);
@@ -80,7 +80,7 @@ namespace NOVA_Interstellar
                 // Warn only once until the body is found.
                 if (!_loggedMissingBody)
                 {
-                    UnityEngine.Debug.LogWarning("[NOVA_Interstellar] LichPulsarController could not find body '" + targetBodyName + "' yet.");
+                    Debug.LogWarning("[NOVA_Interstellar] LichPulsarController could not find body '" + targetBodyName + "' yet.");
                     _loggedMissingBody = true;
                 }
                 return;
@@ -89,7 +89,7 @@ namespace NOVA_Interstellar
             _loggedMissingBody = false;
             if (_lichBody.scaledBody != null)
             {
-                _pulsarLight = _lichBody.scaledBody.GetComponentInChildren<UnityEngine.Light>();
+                _pulsarLight = _lichBody.scaledBody.GetComponentInChildren<Light>();
             }
         }
 
@@ -103,7 +103,7 @@ namespace NOVA_Interstellar
                 return;
             }
 
-            UnityEngine.Vector3 playerPosition = UnityEngine.Vector3.zero;
+            Vector3 playerPosition = Vector3.zero;
             bool hasPlayerPosition = false;
 
             if (FlightGlobals.ActiveVessel != null)
@@ -111,9 +111,9 @@ namespace NOVA_Interstellar
                 playerPosition = FlightGlobals.ActiveVessel.transform.position;
                 hasPlayerPosition = true;
             }
-            else if (UnityEngine.Camera.main != null)
+            else if (Camera.main != null)
             {
-                playerPosition = UnityEngine.Camera.main.transform.position;
+                playerPosition = Camera.main.transform.position;
                 hasPlayerPosition = true;
             }
 
@@ -125,7 +125,7 @@ namespace NOVA_Interstellar
             Transform lichTransform = _lichBody.scaledBody.transform;
             // Measured from the body's world position, the space the player position is in; the
             // scaled body only gives the beam axis.
-            UnityEngine.Vector3 toPlayer = playerPosition - _lichBody.transform.position;
+            Vector3 toPlayer = playerPosition - _lichBody.transform.position;
             // Angle has no meaningful value for a near-zero vector, so this case reports
             // not-in-beam.
             if (toPlayer.sqrMagnitude < 0.0001f)
@@ -133,9 +133,9 @@ namespace NOVA_Interstellar
                 return;
             }
 
-            float angle = UnityEngine.Vector3.Angle(lichTransform.up.normalized, toPlayer.normalized);
+            float angle = Vector3.Angle(lichTransform.up.normalized, toPlayer.normalized);
             // Folding the angle onto 0–90° counts both ends of the up axis as beam.
-            float wrappedAngle = UnityEngine.Mathf.Min(angle, UnityEngine.Mathf.Abs(180.0f - angle));
+            float wrappedAngle = Mathf.Min(angle, Mathf.Abs(180.0f - angle));
             if (wrappedAngle <= beamConeHalfAngleDeg && pulseStrength > 0.35f)
             {
                 IsInPulsarBeam = true;
