@@ -28,21 +28,24 @@ public static class Program
         return d;
     }
 
+    /// <summary>The add-ons: each one's folder, project and assembly name.</summary>
+    private static readonly string[] AddOns = { "NovaHazmatSuits", "NovaInterstellarConverter", "NOVA_Interstellar" };
+
     /// <summary>
-    /// Copies example/GameData, every NNN_*/GameData and example/saves into the game folder, keeping files that
+    /// Copies example/GameData, each add-on's GameData and example/saves into the game folder, keeping files that
     /// are already there, and puts the add-on assemblies in GameData/NOVA_Interstellar/Plugins as the game expects.
     /// </summary>
     public static void Install(string root)
     {
         string repo = RepoRoot();
         Copy(Path.Combine(repo, "example", "GameData"), Path.Combine(root, "GameData"));
-        foreach (string part in Directory.GetDirectories(repo).Where(d => char.IsDigit(Path.GetFileName(d)[0])))
-            Copy(Path.Combine(part, "GameData"), Path.Combine(root, "GameData"));
+        foreach (string addOn in AddOns)
+            Copy(Path.Combine(repo, addOn, "GameData"), Path.Combine(root, "GameData"));
         Copy(Path.Combine(repo, "example", "saves"), Path.Combine(root, "saves"));
         string plugins = Path.Combine(root, "GameData", "NOVA_Interstellar", "Plugins");
         Directory.CreateDirectory(plugins);
-        foreach (string dll in new[] { "NovaHazmatSuits.dll", "NovaInterstellarConverter.dll", "NOVA_Interstellar.dll" })
-            File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(plugins, dll), true);
+        foreach (string addOn in AddOns)
+            File.Copy(Path.Combine(AppContext.BaseDirectory, addOn + ".dll"), Path.Combine(plugins, addOn + ".dll"), true);
     }
 
     private static void Copy(string from, string to)
